@@ -10,7 +10,6 @@ using System.Management;
 using CloudConnect.Entity;
 using CloudConnect.Win32;
 using log4net;
-using CloudConnect.Resource;
 
 namespace CloudConnect.Utility
 {

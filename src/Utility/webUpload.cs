@@ -859,8 +859,9 @@ namespace CloudConnect.Utility
 		}
 
 		/// <summary>
-		/// Builds the resume key from the path and content hash. Backslashes become underscores
-		/// because a backslash would split a registry key name into nested keys. The path is cut to
+		/// Builds the resume key from the path and content hash. Backslashes and slashes become
+		/// underscores because either would split a registry key name into nested keys (Mono keeps
+		/// the registry as folders). The path is cut to
 		/// 100 characters, so with the 128 hex characters of a SHA-512 value the key is at most 228
 		/// characters, under the 255-character limit for registry key names. Two paths that share
 		/// their first 100 characters and have identical content map to the same key.
@@ -870,9 +871,9 @@ namespace CloudConnect.Utility
 			string tmpTransID = "";
 
 			//transaction ID是轉拼成文件名，有以下特殊character需替換局：
-			//\ to _ ,replace
+			//\ and / to _ ,replace
 
-			filePath = filePath.Replace(Convert.ToString(@"\"), "_");
+			filePath = filePath.Replace(Convert.ToString(@"\"), "_").Replace("/", "_");
 
 			if (filePath.Length > 100)
 			{
@@ -918,9 +919,9 @@ namespace CloudConnect.Utility
 			try
 			{
 				//transaction ID是轉拼成文件名，有以下特殊character需替換局：
-				//\ to _ ,replace
+				//\ and / to _ ,replace
 
-				filePath = filePath.Replace(Convert.ToString(@"\"), "_");
+				filePath = filePath.Replace(Convert.ToString(@"\"), "_").Replace("/", "_");
 				if (filePath.Length > 100)
 				{
 					filePath = filePath.Substring(0, 100);
