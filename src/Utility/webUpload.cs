@@ -1211,7 +1211,9 @@ namespace CloudConnect.Utility
 				checkKey.Close();
 				checkKey = null;
 
-				return myStreamReader.ReadToEnd();
+				string reply = myStreamReader.ReadToEnd();
+				myStreamReader.Close();
+				return reply;
 			}
 			catch (System.Net.WebException webErr)
 			{
@@ -1480,7 +1482,9 @@ namespace CloudConnect.Utility
 				checkKey.Close();
 				checkKey = null;
 
-				return myStreamReader.ReadToEnd();
+				string reply = myStreamReader.ReadToEnd();
+				myStreamReader.Close();
+				return reply;
 			}
 			catch
 			{

@@ -6,6 +6,7 @@
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 
 if (args.Length < 4)
@@ -36,15 +37,32 @@ app.MapGet("/webrelay/directdownload/{token}/", (string token, string fi) =>
     byte[] data = service.Read(fi);
     return data == null ? Results.NotFound() : Results.Bytes(data, "application/octet-stream");
 });
-// the multipart form of webUpload.UploadFileEx: fields tk (token) and pa (folder), and one file
+// the multipart form of webUpload.UploadFileEx: fields tk (token) and pa (folder), and one file.
+// Read by hand: its last boundary is a plain one, not the closing "--boundary--".
 app.MapPost("/webrelay/formupload/", async (HttpRequest r) =>
 {
-    var form = await r.ReadFormAsync();
-    var file = form.Files.Count > 0 ? form.Files[0] : null;
-    if (file == null) return Reply(Service.Status("formupload", "1"));
-    var data = new MemoryStream();
-    await file.CopyToAsync(data);
-    return Reply(service.FormUpload(form["tk"], form["pa"], file.FileName, data.ToArray()));
+    var body = new MemoryStream();
+    await r.Body.CopyToAsync(body);
+    string boundary = r.ContentType.Split("boundary=")[1].Trim('"');
+    var fields = new Dictionary<string, string>();
+    string fileName = null;
+    byte[] data = null;
+    foreach (string part in Encoding.Latin1.GetString(body.ToArray()).Split("--" + boundary))
+    {
+        int headEnd = part.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+        if (headEnd < 0) continue;
+        string head = Utf8(part[..headEnd]), content = part[(headEnd + 4)..];
+        if (content.EndsWith("\r\n", StringComparison.Ordinal)) content = content[..^2];
+        var file = Regex.Match(head, "filename=\"([^\"]*)\"");
+        if (file.Success)
+        {
+            fileName = file.Groups[1].Value;
+            data = Encoding.Latin1.GetBytes(content);
+        }
+        else fields[Regex.Match(head, "\\bname=\"([^\"]*)\"").Groups[1].Value] = Utf8(content);
+    }
+    if (data == null) return Reply(Service.Status("formupload", "1"));
+    return Reply(service.FormUpload(fields.GetValueOrDefault("tk"), fields.GetValueOrDefault("pa"), fileName, data));
 });
 
 app.Lifetime.ApplicationStarted.Register(() => Console.WriteLine("CloudService listening on https://localhost:" + port));
@@ -52,6 +70,8 @@ app.Run();
 return 0;
 
 static async Task<XElement> ReadXml(HttpRequest r) => XElement.Parse(await new StreamReader(r.Body).ReadToEndAsync());
+
+static string Utf8(string latin1) => Encoding.UTF8.GetString(Encoding.Latin1.GetBytes(latin1));
 
 static IResult Reply(XElement reply) => Results.Content(reply.ToString(SaveOptions.DisableFormatting), "text/xml");
 
