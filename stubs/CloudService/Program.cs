@@ -33,7 +33,7 @@ app.MapPost("/webrelay/resumebinaryupload/", async (HttpRequest r) => Reply(awai
 app.MapGet("/webrelay/finishbinaryupload/", (string tk, string tx) => Reply(service.Finish(tk, tx)));
 app.MapGet("/webrelay/directdownload/{token}/", (string token, string fi) =>
 {
-    if (!service.Known(token)) return Results.StatusCode(403);
+    if (!service.Known(token)) return Results.Content(Service.Status("directdownload", "2").ToString(SaveOptions.DisableFormatting), "text/xml", statusCode: 403);
     byte[] data = service.Read(fi);
     return data == null ? Results.NotFound() : Results.Bytes(data, "application/octet-stream");
 });
