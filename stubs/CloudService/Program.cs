@@ -33,7 +33,7 @@ app.MapPost("/webrelay/resumebinaryupload/", async (HttpRequest r) => Reply(awai
 app.MapGet("/webrelay/finishbinaryupload/", (string tk, string tx) => Reply(service.Finish(tk, tx)));
 app.MapGet("/webrelay/directdownload/{token}/", (string token, string fi) =>
 {
-    if (!service.Known(token)) return Results.Content(Service.Status("directdownload", "2").ToString(SaveOptions.DisableFormatting), "text/xml", statusCode: 403);
+    if (!service.Known(token)) return Reply(Service.Status("directdownload", "2"), 403);
     byte[] data = service.Read(fi);
     return data == null ? Results.NotFound() : Results.Bytes(data, "application/octet-stream");
 });
@@ -73,7 +73,7 @@ static async Task<XElement> ReadXml(HttpRequest r) => XElement.Parse(await new S
 
 static string Utf8(string latin1) => Encoding.UTF8.GetString(Encoding.Latin1.GetBytes(latin1));
 
-static IResult Reply(XElement reply) => Results.Content(reply.ToString(SaveOptions.DisableFormatting), "text/xml");
+static IResult Reply(XElement reply, int statusCode = 200) => Results.Content(reply.ToString(SaveOptions.DisableFormatting), "text/xml", statusCode: statusCode);
 
 class Service(string user, string hashPassword, string progKey, string auxPassword, string self)
 {
@@ -86,7 +86,7 @@ class Service(string user, string hashPassword, string progKey, string auxPasswo
 
     readonly object sync = new();
     readonly HashSet<string> tokens = new();
-    readonly Dictionary<string, byte[]> files = new();        // id -> content
+    readonly Dictionary<string, (byte[] Data, string Sha)> files = new();   // id -> content and its SHA-512
     readonly Dictionary<string, string> names = new();        // folder + "/" + name -> id
     readonly Dictionary<string, Upload> uploads = new();      // transid -> transaction
 
@@ -168,12 +168,13 @@ class Service(string user, string hashPassword, string progKey, string auxPasswo
         string fi = q["fi"], tx = q["tx"];
         lock (sync)
         {
-            names.TryGetValue(folder + "/" + name, out string current);
+            string key = folder + "/" + name;
+            names.TryGetValue(key, out string current);
             if (fi != null && fi != current) return Status(root, "214");
-            string same = files.FirstOrDefault(f => Sha512(f.Value) == sha).Key;
+            string same = files.FirstOrDefault(f => f.Value.Sha == sha).Key;
             if (same != null)
             {
-                names[folder + "/" + name] = same;
+                names[key] = same;
                 return Status(root, "0", ("fileid", same));
             }
             if (tx == null || !uploads.TryGetValue(tx, out Upload upload))
@@ -182,7 +183,7 @@ class Service(string user, string hashPassword, string progKey, string auxPasswo
                 uploads[tx] = upload = new Upload { Folder = folder, Name = name, Sha = sha, Size = long.Parse(q["fs"]) };
             }
             var items = new List<(string, string)> { ("transid", tx), ("offset", upload.Data.Length.ToString()) };
-            if (fi != null) items.Add(("latestchecksum", Sha512(files[fi])));
+            if (fi != null) items.Add(("latestchecksum", files[fi].Sha));
             return Status(root, "0", items.ToArray());
         }
     }
@@ -212,27 +213,27 @@ class Service(string user, string hashPassword, string progKey, string auxPasswo
             byte[] data = upload.Data.ToArray();
             if (data.Length != upload.Size || Sha512(data) != upload.Sha) return Status(root, "1");
             uploads.Remove(tx);
-            return Status(root, "0", ("fileid", Store(upload.Folder, upload.Name, data)));
+            return Status(root, "0", ("fileid", Store(upload.Folder, upload.Name, data, upload.Sha)));
         }
     }
 
     public XElement FormUpload(string tk, string folder, string name, byte[] data)
     {
         if (!Known(tk)) return Status("formupload", "2");
-        lock (sync) return Status("formupload", "0", ("fileid", Store(folder, name, data)));
+        lock (sync) return Status("formupload", "0", ("fileid", Store(folder, name, data, Sha512(data))));
     }
 
     // a new version of a name keeps its id
-    string Store(string folder, string name, byte[] data)
+    string Store(string folder, string name, byte[] data, string sha)
     {
         if (!names.TryGetValue(folder + "/" + name, out string id))
             names[folder + "/" + name] = id = NewId();
-        files[id] = data;
+        files[id] = (data, sha);
         return id;
     }
 
     public byte[] Read(string id)
     {
-        lock (sync) return id != null && files.TryGetValue(id, out byte[] data) ? data : null;
+        lock (sync) return id != null && files.TryGetValue(id, out var file) ? file.Data : null;
     }
 }
