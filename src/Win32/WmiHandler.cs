@@ -7,10 +7,13 @@ namespace CloudConnect.Win32
         static string getWmiValue(string item, string cate)
         {
         	string ret = "";
-			ManagementObjectSearcher ComputerSystempSearcher = new ManagementObjectSearcher("SELECT " + item + " FROM " + cate);
-			foreach(System.Management.ManagementObject queryObject in ComputerSystempSearcher.Get())
+			using (ManagementObjectSearcher ComputerSystempSearcher = new ManagementObjectSearcher("SELECT " + item + " FROM " + cate))
+			using (ManagementObjectCollection queryObjects = ComputerSystempSearcher.Get())
+			foreach(System.Management.ManagementObject queryObject in queryObjects)
+			using (queryObject)
 			{
-				ret =  queryObject[item].ToString();
+				// a property the machine leaves empty is null: ""
+				ret =  System.Convert.ToString(queryObject[item]);
 				if(ret.Length>0) break;
 			}
 			return ret; 
@@ -20,13 +23,17 @@ namespace CloudConnect.Win32
 		{
 			try
 			{
-				ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM " +cate);
-				long ret = 0;
-				foreach (System.Management.ManagementObject obj in searcher.Get())
+				using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM " +cate))
+				using (ManagementObjectCollection objs = searcher.Get())
 				{
-					ret = ret + long.Parse(obj[item].ToString());
+					long ret = 0;
+					foreach (System.Management.ManagementObject obj in objs)
+					using (obj)
+					{
+						ret = ret + long.Parse(obj[item].ToString());
+					}
+					return ret.ToString();
 				}
-				return ret.ToString();
 			}
 			catch
 			{

@@ -11,7 +11,7 @@ using System.Xml;
 
 namespace System.Management
 {
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private readonly string className;
 
@@ -27,6 +27,10 @@ namespace System.Management
         public ManagementObjectCollection Get()
         {
             return new ManagementObjectCollection(className);
+        }
+
+        public void Dispose()
+        {
         }
     }
 
@@ -45,7 +49,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementObject> instances = new List<ManagementObject>();
 
@@ -66,9 +70,13 @@ namespace System.Management
         {
             return instances.GetEnumerator();
         }
+
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObject
+    public class ManagementObject : IDisposable
     {
         public PropertyDataCollection Properties { get; } = new PropertyDataCollection();
 
@@ -81,6 +89,10 @@ namespace System.Management
         public object this[string propertyName]
         {
             get { return Properties[propertyName].Value; }
+        }
+
+        public void Dispose()
+        {
         }
     }
 
