@@ -277,11 +277,6 @@ namespace CloudConnect.Utility
                     }
                 }
 
-                if (lastTokenString != "")
-                {
-                    lastTokenString = "<token>" + lastTokenString + "</token>";
-                }
-
                 System.Text.Encoding utf8 = System.Text.Encoding.UTF8;
                 string tStr = ProgKey;
                 if (tStr.Length > 24)
@@ -432,11 +427,6 @@ namespace CloudConnect.Utility
                     return false;
                 }
  
-                if (lastTokenString != "")
-                {
-                    lastTokenString = "<token>" + lastTokenString + "</token>";
-                }
-
                 System.Text.Encoding utf8 = System.Text.Encoding.UTF8;
                 string tStr = ProgKey;
                 if (tStr.Length > 24)
@@ -646,9 +636,9 @@ namespace CloudConnect.Utility
                 try
                 {
                     uploadSpeed = System.Convert.ToInt32((String)regKey.GetValue("UploadSpeedInKbps"));
-                    regVal = (String)regKey.GetValue("UseProxy");
+                    regVal = (String)regKey.GetValue("UseProxy", "A");
                     enableProxy = regVal;
-                    regVal = (String)regKey.GetValue("ProxyUID");
+                    regVal = (String)regKey.GetValue("ProxyUID", "");
                     proxyID = regVal;
                     regVal = (String)regKey.GetValue("ProxyPassword");
                     proxyPassword = regVal;
@@ -717,6 +707,7 @@ namespace CloudConnect.Utility
                         MYReturnPRoxy = 0;
                         proxyServer = "";
                     }
+                    regCU.Close();
                     if (MYReturnPRoxy == 1)
                     {
                         System.Net.ServicePointManager.Expect100Continue = false;

@@ -133,8 +133,8 @@ namespace CloudConnect.Utility
 				try
 				{
 					uploadspeed = Convert.ToInt32((String)checkKey.GetValue("UploadSpeedInKbps"));
-					userProxy = (String)checkKey.GetValue("UseProxy");
-					ProxyUID = (String)checkKey.GetValue("ProxyUID");
+					userProxy = (String)checkKey.GetValue("UseProxy", "A");
+					ProxyUID = (String)checkKey.GetValue("ProxyUID", "");
 					ProxyPassword = (String)checkKey.GetValue("ProxyPassword");
 					ProxyUrl = (String)checkKey.GetValue("ProxyUrl");
 					ProxyPort = (String)checkKey.GetValue("ProxyPort");
@@ -147,10 +147,11 @@ namespace CloudConnect.Utility
 					ProxyUrl = "";
 					ProxyPort = "";
 				}
+				checkKey.Close();
 
 				// "Y" uses the proxy stored by the application, "A" follows the Internet Settings
-				// proxy, and anything else, including a missing value (null), connects directly. A
-				// read failure falls back to "A".
+				// proxy, and anything else connects directly. A missing value or a read failure
+				// falls back to "A".
 				if (userProxy == "Y")
 				{
 					// This is a process-wide ServicePointManager setting, so it also affects every
@@ -196,6 +197,7 @@ namespace CloudConnect.Utility
 						proxyEnable = 0;
 						proxyServer = "";
 					}
+					IERegistry.Close();
 					if (proxyEnable == 1)
 					{
 						System.Net.ServicePointManager.Expect100Continue = false;
@@ -260,8 +262,9 @@ namespace CloudConnect.Utility
 				{
 					// Status 214 triggers a lookup of the file's current ID and one retry of init.
 					// fiPart is replaced only when the lookup returns a usable ID, so otherwise
-					// the retry sends the same fi as before.
-					fileID = getCurrentFileID(parentFolderID, this.fileName);
+					// the retry sends the same fi as before. A network error keeps fileID as it was.
+					string currentFileID = getCurrentFileID(parentFolderID, this.fileName);
+					if (currentFileID != "NETWORK_ERROR") fileID = currentFileID;
 					if ((fileID != "") && (fileID != "system.new"))
 					{
 						fiPart = "&fi=" + fileID;
@@ -673,8 +676,8 @@ namespace CloudConnect.Utility
 				try
 				{
 					uploadspeed = Convert.ToInt32((String)checkKey1.GetValue("UploadSpeedInKbps"));
-					userProxy1 = (String)checkKey1.GetValue("UseProxy");
-					ProxyUID1 = (String)checkKey1.GetValue("ProxyUID");
+					userProxy1 = (String)checkKey1.GetValue("UseProxy", "A");
+					ProxyUID1 = (String)checkKey1.GetValue("ProxyUID", "");
 					ProxyPassword1 = (String)checkKey1.GetValue("ProxyPassword");
 					ProxyUrl1 = (String)checkKey1.GetValue("ProxyUrl");
 					ProxyPort1 = (String)checkKey1.GetValue("ProxyPort");
@@ -732,6 +735,7 @@ namespace CloudConnect.Utility
 						proxyEnable = 0;
 						proxyServer = "";
 					}
+					IERegistry.Close();
 					if (proxyEnable == 1)
 					{
 						System.Net.ServicePointManager.Expect100Continue = false;
@@ -761,35 +765,41 @@ namespace CloudConnect.Utility
 
 				System.Text.UTF8Encoding encoding1 = new System.Text.UTF8Encoding();
 				byte[] data1 = encoding1.GetBytes(dataStr);
-				myHttpWebRequest1.ContentLength = data1.Length;
 
 				Start = System.DateTime.Now;
 
-				System.IO.Stream myHttp1 = myHttpWebRequest1.GetRequestStream();
-				if (uploadspeed > 0)
+				// A GET (empty dataStr) has no body: setting a length or opening a request stream
+				// for it throws.
+				if (data1.Length > 0)
 				{
-					int speed1 = uploadspeed;
-					for (int ii = 0; ii < data1.Length; ii += 1024)
-					{
-						if ((data1.Length - ii) < 1024)
-						{
-							myHttp1.Write(data1, ii, data1.Length - ii);
-						}
-						else
-						{
-							myHttp1.Write(data1, ii, 1024);
-						}
-						// Throttle by sleeping per 1 KB block. At 10, each block waits 100 ms,
-						// which is about 10 KB per second. Values above 1000 give a 0 ms sleep.
-						System.Threading.Thread.Sleep(1000 / speed1);
-					}
-				}
-				else
-				{
-					myHttp1.Write(data1, 0, data1.Length);
-				}
+					myHttpWebRequest1.ContentLength = data1.Length;
 
-				myHttp1.Close();
+					System.IO.Stream myHttp1 = myHttpWebRequest1.GetRequestStream();
+					if (uploadspeed > 0)
+					{
+						int speed1 = uploadspeed;
+						for (int ii = 0; ii < data1.Length; ii += 1024)
+						{
+							if ((data1.Length - ii) < 1024)
+							{
+								myHttp1.Write(data1, ii, data1.Length - ii);
+							}
+							else
+							{
+								myHttp1.Write(data1, ii, 1024);
+							}
+							// Throttle by sleeping per 1 KB block. At 10, each block waits 100 ms,
+							// which is about 10 KB per second. Values above 1000 give a 0 ms sleep.
+							System.Threading.Thread.Sleep(1000 / speed1);
+						}
+					}
+					else
+					{
+						myHttp1.Write(data1, 0, data1.Length);
+					}
+
+					myHttp1.Close();
+				}
 				System.Net.WebResponse myWebResponse1 = myHttpWebRequest1.GetResponse();
 				System.IO.StreamReader myStreamReader2 = new System.IO.StreamReader(myWebResponse1.GetResponseStream(), encoding1);
 
@@ -891,12 +901,14 @@ namespace CloudConnect.Utility
 			if (regKey1 == null) { return ""; }
 
 			regSubKey1 = regKey1.OpenSubKey(filePath + hashValue);
-			if (regSubKey1 == null) { return ""; }
+			if (regSubKey1 == null) { regKey1.Close(); return ""; }
 
 			tmpTransID = (String)regSubKey1.GetValue("TransID");
 
 			if (tmpTransID == null)
 			{
+				regKey1.Close();
+				regSubKey1.Close();
 				return "";
 			}
 			else
@@ -911,8 +923,8 @@ namespace CloudConnect.Utility
 
 		/// <summary>
 		/// Stores or clears the resume transaction under the same key rule as getTransID. An empty
-		/// transactionID deletes the key. Deleting a key that does not exist throws, and the empty
-		/// catch swallows that, so clearing is safe to repeat.
+		/// transactionID deletes the key. Deleting a key that does not exist does nothing, so
+		/// clearing is safe to repeat.
 		/// </summary>
 		private void setTransID(String filePath, String hashValue, String transactionID)
 		{
@@ -933,7 +945,8 @@ namespace CloudConnect.Utility
 				if (transactionID == "")
 				{
 					RegistryKey temp1 = Registry.CurrentUser.CreateSubKey("Software\\OBSAZA\\OmniStore\\OfficeAddin\\" + userID + "\\UploadTransaction");
-					temp1.DeleteSubKeyTree(filePath + hashValue);
+					temp1.DeleteSubKeyTree(filePath + hashValue, false);
+					temp1.Close();
 					return;
 				}
 				RegistryKey regKey2 = Registry.CurrentUser.CreateSubKey("Software\\OBSAZA\\OmniStore\\OfficeAddin\\" + userID + "\\UploadTransaction\\");
@@ -991,8 +1004,8 @@ namespace CloudConnect.Utility
 				try
 				{
 					uploadspeed = Convert.ToInt32((String)checkKey.GetValue("UploadSpeedInKbps"));
-					userProxy = (String)checkKey.GetValue("UseProxy");
-					ProxyUID = (String)checkKey.GetValue("ProxyUID");
+					userProxy = (String)checkKey.GetValue("UseProxy", "A");
+					ProxyUID = (String)checkKey.GetValue("ProxyUID", "");
 					ProxyPassword = (String)checkKey.GetValue("ProxyPassword");
 					ProxyUrl = (String)checkKey.GetValue("ProxyUrl");
 					ProxyPort = (String)checkKey.GetValue("ProxyPort");
@@ -1046,6 +1059,7 @@ namespace CloudConnect.Utility
 						proxyEnable = 0;
 						proxyServer = "";
 					}
+					IERegistry.Close();
 					if (proxyEnable == 1)
 					{
 						System.Net.ServicePointManager.Expect100Continue = false;
@@ -1110,6 +1124,9 @@ namespace CloudConnect.Utility
 						// being read.
 						if (System.IO.File.Exists(originalFilePath) == false)
 						{
+							fileStream.Close();
+							checkKey.Close();
+							httpWebReq.Abort();
 							return null; //This will lead to setPercentage => setting Percentage_value to "".
 						} else
 						{
@@ -1160,6 +1177,8 @@ namespace CloudConnect.Utility
 							if (System.IO.File.Exists(originalFilePath) == false)
 							{
 								fileStream.Close();
+								checkKey.Close();
+								httpWebReq.Abort();
 								return "";
 							}
 						}
@@ -1259,6 +1278,8 @@ namespace CloudConnect.Utility
 		/// <returns></returns>
 		public string UploadFileEx(string uploadfile, string url, string fileFormName, string contenttype, NameValueCollection querystring, CookieContainer cookies)
 		{
+			FileStream fileStream = null;
+
 			try
 			{
 				if ((fileFormName == null) ||
@@ -1309,8 +1330,8 @@ namespace CloudConnect.Utility
 				try
 				{
 					int uploadspeed = Convert.ToInt32((String)checkKey.GetValue("UploadSpeedInKbps"));
-					UseProxy = (String)checkKey.GetValue("UseProxy");
-					ProxyUID = (String)checkKey.GetValue("ProxyUID");
+					UseProxy = (String)checkKey.GetValue("UseProxy", "A");
+					ProxyUID = (String)checkKey.GetValue("ProxyUID", "");
 					ProxyPassword = (String)checkKey.GetValue("ProxyPassword");
 					ProxyUrl = (String)checkKey.GetValue("ProxyUrl");
 					ProxyPort = (String)checkKey.GetValue("ProxyPort");
@@ -1362,6 +1383,7 @@ namespace CloudConnect.Utility
 						proxyEnable = 0;
 						proxyServer = "";
 					}
+					IERegistry.Close();
 					if (proxyEnable == 1)
 					{
 						System.Net.ServicePointManager.Expect100Continue = false;
@@ -1421,7 +1443,7 @@ namespace CloudConnect.Utility
 
 				byte[] boundaryBytes = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "\r\n");
 
-				FileStream fileStream = new FileStream(uploadfile, FileMode.Open, FileAccess.Read);
+				fileStream = new FileStream(uploadfile, FileMode.Open, FileAccess.Read);
 				// ContentLength must equal the header part, plus the file, plus the trailing
 				// boundary bytes, because exactly these three pieces are written below.
 				long length = postHeaderBytes.Length + fileStream.Length + boundaryBytes.Length;
@@ -1450,6 +1472,9 @@ namespace CloudConnect.Utility
 						tmpBytesRead = bytesReadCount;
 						if (System.IO.File.Exists(originalFilePath) == false)
 						{
+							fileStream.Close();
+							checkKey.Close();
+							httpWebReq.Abort();
 							return null;
 						}
 					}
@@ -1488,6 +1513,10 @@ namespace CloudConnect.Utility
 			}
 			catch
 			{
+				if (fileStream != null)
+				{
+					fileStream.Close();
+				}
 				this.progressValue = 100;
 				return null;
 			}
@@ -1500,7 +1529,8 @@ namespace CloudConnect.Utility
 
 		/// <summary>
 		/// Downloads downloadFileID to downloadPath from the start. downloadFileFromWeb reports its
-		/// own failures as negative return values, so this catch only sees other errors.
+		/// own failures as negative return values, which are left in returnResponseXML as the
+		/// status, so this catch only sees other errors.
 		/// </summary>
 		public void downloadFile()
 		{
@@ -1522,6 +1552,13 @@ namespace CloudConnect.Utility
 			try
 			{
 				fileLength = downloadFileFromWeb(AAA.apiInfo.webRelayURL + "/webrelay/directdownload/" + AAA.apiInfo.tokenString + "/?fi=" + downloadFileID + ifNoneMatchStr, downloadPath, downloadPath, 0);
+				if (fileLength < 0)
+				{
+					debugLog("ERROR", "downloadFile: download failed:" + fileLength);
+					returnResponseXML = "<status>" + fileLength + "</status>";
+					setPercentage("");
+					return;
+				}
 				debugLog("INFO", "download file ok!:" + downloadPath);
 
 				setPercentage("");
@@ -1574,7 +1611,7 @@ namespace CloudConnect.Utility
 				{
 					uploadspeed = Convert.ToInt32((String)checkKey.GetValue("UploadSpeedInKbps"));
 					userProxy = (String)checkKey.GetValue("UseProxy");
-					ProxyUID = (String)checkKey.GetValue("ProxyUID");
+					ProxyUID = (String)checkKey.GetValue("ProxyUID", "");
 					ProxyPassword = (String)checkKey.GetValue("ProxyPassword");
 					ProxyUrl = (String)checkKey.GetValue("ProxyUrl");
 					ProxyPort = (String)checkKey.GetValue("ProxyPort");
@@ -1627,6 +1664,7 @@ namespace CloudConnect.Utility
 						proxyEnable = 0;
 						proxyServer = "";
 					}
+					IERegistry.Close();
 					if (proxyEnable == 1)
 					{
 						System.Net.ServicePointManager.Expect100Continue = false;

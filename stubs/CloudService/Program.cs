@@ -145,7 +145,11 @@ class Service(string user, string hashPassword, string progKey, string auxPasswo
     public XElement ReleaseToken(XElement request)
     {
         if (!SignedIn(request)) return Status(request.Name.LocalName, "2");
-        lock (sync) tokens.Clear();
+        // the token named, else every token of the user
+        string token = Value(request, "token");
+        lock (sync)
+            if (token == "") tokens.Clear();
+            else tokens.Remove(token);
         return Status(request.Name.LocalName, "0");
     }
 

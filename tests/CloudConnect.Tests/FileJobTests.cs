@@ -166,7 +166,9 @@ namespace CloudConnect.Tests
             string id = Upload(Uploader(path));
 
             Assert.Equal(File.ReadAllBytes(path), Download(id, path + ".back"));
-            Assert.Equal(-888, new webUpload().downloadFileFromWeb(AAA.apiInfo.webRelayURL + "/webrelay/directdownload/" + AAA.apiInfo.tokenString + "/?fi=unknown", path + ".none", path + ".none", 0));
+            webUpload failed = new webUpload { downloadFileID = "unknown", downloadPath = path + ".none" };
+            failed.downloadFile();
+            Assert.Equal("<status>-888</status>", failed.returnResponseXML);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using CloudConnect.Utility;
+using Microsoft.Win32;
 using Xunit;
 
 namespace CloudConnect.Tests
@@ -15,7 +16,14 @@ namespace CloudConnect.Tests
         [Fact]
         public void SignInGivesTokenAndRelays()
         {
-            Assert.Equal("0", server.NewAAA().requestToken());
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\OBSAZA\OmniStore\OfficeAddin"))
+            {
+                key.DeleteValue("UseProxy", false);
+            }
+            AAA aaa = server.NewAAA();
+            Assert.Equal("0", aaa.requestToken());
+            // no proxy setting yet: the system's
+            Assert.Equal("A", aaa.enableProxy);
             Assert.NotEqual("", AAA.apiInfo.tokenString);
             Assert.Equal(server.Url, AAA.apiInfo.webRelayURL);
             Assert.Equal(server.Url, AAA.apiInfo.infoRelayURL);
@@ -60,9 +68,24 @@ namespace CloudConnect.Tests
         public void ReleasedTokenIsRefused()
         {
             AAA aaa = server.NewAAA();
+            webUpload find = new webUpload { userID = StubServer.User };
             Assert.Equal("0", aaa.requestToken());
+            string first = AAA.apiInfo.tokenString;
+            // the previous token, sent at the next sign-in and released at sign-out
+            aaa.lastTokenString = first;
+            Assert.Equal("0", aaa.requestToken());
+            string second = AAA.apiInfo.tokenString;
             Assert.True(aaa.releaseToken());
-            Assert.Equal("", new webUpload { userID = StubServer.User }.getCurrentFileID("root", "any"));
+            find.getCurrentFileID("root", "any");
+            Assert.Equal(second, AAA.apiInfo.tokenString);
+            AAA.apiInfo.tokenString = first;
+            find.getCurrentFileID("root", "any");
+            Assert.Equal("", AAA.apiInfo.tokenString);
+
+            AAA.apiInfo.tokenString = second;
+            aaa.lastTokenString = "";
+            Assert.True(aaa.releaseToken());
+            Assert.Equal("", find.getCurrentFileID("root", "any"));
             Assert.Equal("", AAA.apiInfo.tokenString);
         }
     }
