@@ -523,16 +523,16 @@ namespace CloudConnect.Utility
         {
             if (String.IsNullOrEmpty(inMachineName))
             {
-                string sUserName = "";
-                sUserName = System.Environment.MachineName;
+                string realMachineName = "";
+                realMachineName = System.Environment.MachineName;
                 try
                 {
-                    if (sUserName.Length > 20)
+                    if (realMachineName.Length > 20)
                     {
-                        sUserName = sUserName.Substring(0, 20);
+                        realMachineName = realMachineName.Substring(0, 20);
                     }
-                    sUserName = System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(sUserName));
-                    inMachineName = sUserName;
+                    realMachineName = System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(realMachineName));
+                    inMachineName = realMachineName;
                 }
                 catch (Exception e)
                 {
@@ -682,13 +682,13 @@ namespace CloudConnect.Utility
                     //Auto Detect Proxy
                     log.Info("Auto detect proxy");
 
-                    System.Int32 MYReturnPRoxy = 0;
+                    System.Int32 proxyEnable = 0;
                     System.String proxyServer = "";
                     RegistryKey regCU;
                     regCU = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings\");
                     try
                     {
-                        MYReturnPRoxy = (System.Int32)regCU.GetValue("ProxyEnable");
+                        proxyEnable = (System.Int32)regCU.GetValue("ProxyEnable");
                         proxyServer = (String)regCU.GetValue("ProxyServer");
                         string[] sList = proxyServer.Split(new char[] { ';' });
                         for (int i = 0; i < sList.Length; i++)
@@ -699,16 +699,16 @@ namespace CloudConnect.Utility
                                 proxyServer = sList[i].Substring(sList[i].IndexOf("http=") + 5);
                             }
                         }
-                        log.Info("ProxyEnable = " + System.Convert.ToString(MYReturnPRoxy));
+                        log.Info("ProxyEnable = " + System.Convert.ToString(proxyEnable));
                         log.Info("proxyServer = " + proxyServer);
                     }
                     catch
                     {
-                        MYReturnPRoxy = 0;
+                        proxyEnable = 0;
                         proxyServer = "";
                     }
                     regCU.Close();
-                    if (MYReturnPRoxy == 1)
+                    if (proxyEnable == 1)
                     {
                         System.Net.ServicePointManager.Expect100Continue = false;
 

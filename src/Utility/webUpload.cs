@@ -488,9 +488,9 @@ namespace CloudConnect.Utility
 				XmlNodeList nodes = xmlGet.SelectNodes("propfind");
 
 				searchScrip = nodes.Item(0).SelectNodes("scrip").Item(0).InnerText;
-				string typetype = nodes.Item(0).SelectNodes("type").Item(0).InnerText;
-				string type1 = nodes.Item(0).SelectNodes("id").Item(0).InnerText;
-				return type1;
+				string fileType = nodes.Item(0).SelectNodes("type").Item(0).InnerText;
+				string currentFileID = nodes.Item(0).SelectNodes("id").Item(0).InnerText;
+				return currentFileID;
 			}
 			catch
 			{

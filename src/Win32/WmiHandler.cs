@@ -7,8 +7,8 @@ namespace CloudConnect.Win32
         static string getWmiValue(string item, string cate)
         {
         	string ret = "";
-			using (ManagementObjectSearcher ComputerSystempSearcher = new ManagementObjectSearcher("SELECT " + item + " FROM " + cate))
-			using (ManagementObjectCollection queryObjects = ComputerSystempSearcher.Get())
+			using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT " + item + " FROM " + cate))
+			using (ManagementObjectCollection queryObjects = searcher.Get())
 			foreach(System.Management.ManagementObject queryObject in queryObjects)
 			using (queryObject)
 			{
