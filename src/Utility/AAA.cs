@@ -296,8 +296,6 @@ namespace CloudConnect.Utility
 
 		        byte[] encbytes = Des3.Des3EncodeECB(key, iv, srcbytes);
 
-           		byte[] decbytes = Des3.Des3DecodeECB(key, iv, encbytes); 
-
                 string symmetrypwd = Convert.ToBase64String(encbytes);
 
                 try
@@ -445,8 +443,6 @@ namespace CloudConnect.Utility
                 byte[] srcbytes = utf8.GetBytes(apiInfo.userPassword);
 
                 byte[] encbytes = Des3.Des3EncodeECB(key, iv, srcbytes);
-
-                byte[] decbytes = Des3.Des3DecodeECB(key, iv, encbytes); 
 
                 string symmetrypwd = Convert.ToBase64String(encbytes);
 
@@ -745,20 +741,17 @@ namespace CloudConnect.Utility
                 Stream reqStream = wReq.GetRequestStream();
                 if (uploadSpeed > 0)
                 {
-                    int x = uploadSpeed;
+                    for (int i = 0; i < byteData.Length; i = i + 1024)
                     {
-                        for (int i = 0; i < byteData.Length; i = i + 1024)
+                        if ((byteData.Length - i) < 1024)
                         {
-                            if ((byteData.Length - i) < 1024)
-                            {
-                                reqStream.Write(byteData, i, byteData.Length - i);
-                            }
-                            else
-                            {
-                                reqStream.Write(byteData, i, 1024);
-                            }
-                            System.Threading.Thread.Sleep(1000 / x);
+                            reqStream.Write(byteData, i, byteData.Length - i);
                         }
+                        else
+                        {
+                            reqStream.Write(byteData, i, 1024);
+                        }
+                        System.Threading.Thread.Sleep(1000 / uploadSpeed);
                     }
                 }
                 else

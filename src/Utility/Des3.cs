@@ -9,25 +9,11 @@ namespace CloudConnect.Utility
         /// </summary>
         public static byte[] Des3EncodeECB(byte[] key, byte[] iv, byte[] data)
         {
-            return transform(key, iv, data, true);
-        }
-
-        /// <summary>
-        /// Triple DES decrypt in ECB mode
-        /// </summary>
-        public static byte[] Des3DecodeECB(byte[] key, byte[] iv, byte[] data)
-        {
-            return transform(key, iv, data, false);
-        }
-
-        private static byte[] transform(byte[] key, byte[] iv, byte[] data, bool encode)
-        {
             using (TripleDESCryptoServiceProvider des3 = new TripleDESCryptoServiceProvider())
             {
                 des3.Mode = CipherMode.ECB;
                 des3.Padding = PaddingMode.PKCS7;
-                ICryptoTransform transform = encode ? des3.CreateEncryptor(key, iv) : des3.CreateDecryptor(key, iv);
-                return transform.TransformFinalBlock(data, 0, data.Length);
+                return des3.CreateEncryptor(key, iv).TransformFinalBlock(data, 0, data.Length);
             }
         }
     }

@@ -508,7 +508,7 @@ namespace CloudConnect.Utility
 		{
 			updateOnProcessingFileValue("OnProcessingUploadFile", "Indexing", status);
 
-			var displayName = fileName.ToString();
+			var displayName = fileName;
 			if (displayName.Length > 30)
 			{
 				displayName = displayName.Substring(0, 30) + "...";
@@ -581,7 +581,7 @@ namespace CloudConnect.Utility
 				if (String.IsNullOrEmpty(stringManufacturer))
 				{
 					String manufacturer1 = "";
-					if ((manufacturer1 == ""))
+					if (manufacturer1 == "")
 					{
 						ManagementClass computerSystemClass1 = new ManagementClass("Win32_ComputerSystem");
 						foreach (ManagementObject managementObj1 in computerSystemClass1.GetInstances())
@@ -613,7 +613,7 @@ namespace CloudConnect.Utility
 				if (String.IsNullOrEmpty(stringProductName))
 				{
 					String productName1 = "";
-					if ((productName1 == ""))
+					if (productName1 == "")
 					{
 						ManagementClass computerSystemClass1 = new ManagementClass("Win32_ComputerSystem");
 						foreach (ManagementObject managementObj1 in computerSystemClass1.GetInstances())
@@ -777,7 +777,6 @@ namespace CloudConnect.Utility
 					System.IO.Stream myHttp1 = myHttpWebRequest1.GetRequestStream();
 					if (uploadspeed > 0)
 					{
-						int speed1 = uploadspeed;
 						for (int ii = 0; ii < data1.Length; ii += 1024)
 						{
 							if ((data1.Length - ii) < 1024)
@@ -790,7 +789,7 @@ namespace CloudConnect.Utility
 							}
 							// Throttle by sleeping per 1 KB block. At 10, each block waits 100 ms,
 							// which is about 10 KB per second. Values above 1000 give a 0 ms sleep.
-							System.Threading.Thread.Sleep(1000 / speed1);
+							System.Threading.Thread.Sleep(1000 / uploadspeed);
 						}
 					}
 					else
@@ -883,7 +882,7 @@ namespace CloudConnect.Utility
 			//transaction ID是轉拼成文件名，有以下特殊character需替換局：
 			//\ and / to _ ,replace
 
-			filePath = filePath.Replace(Convert.ToString(@"\"), "_").Replace("/", "_");
+			filePath = filePath.Replace(@"\", "_").Replace("/", "_");
 
 			if (filePath.Length > 100)
 			{
@@ -933,7 +932,7 @@ namespace CloudConnect.Utility
 				//transaction ID是轉拼成文件名，有以下特殊character需替換局：
 				//\ and / to _ ,replace
 
-				filePath = filePath.Replace(Convert.ToString(@"\"), "_").Replace("/", "_");
+				filePath = filePath.Replace(@"\", "_").Replace("/", "_");
 				if (filePath.Length > 100)
 				{
 					filePath = filePath.Substring(0, 100);
@@ -991,9 +990,8 @@ namespace CloudConnect.Utility
 				httpWebReq.Headers.Add("x-asc-device-maker", this.GetManufacturer());
 				httpWebReq.Headers.Add("x-asc-device-model", this.GetProductName());
 				httpWebReq.Method = "POST";
-				// -1 is Timeout.Infinite, so a long upload is not cut off by the default request
-				// timeout.
-				httpWebReq.Timeout = -1;
+				// A long upload is not cut off by the default request timeout.
+				httpWebReq.Timeout = Timeout.Infinite;
 				RegistryKey checkKey;
 				checkKey = Registry.CurrentUser.CreateSubKey("Software\\OBSAZA\\OmniStore\\OfficeAddin");
 
@@ -1035,7 +1033,7 @@ namespace CloudConnect.Utility
 					}
 					httpWebReq.Proxy = proxy;
 				}
-				else if((userProxy == "A"))
+				else if (userProxy == "A")
 				{
 					RegistryKey IERegistry;
 					int proxyEnable = 0;
@@ -1316,7 +1314,7 @@ namespace CloudConnect.Utility
 				httpWebReq.CookieContainer = cookies;
 				httpWebReq.ContentType = "multipart/form-data; boundary=" + boundary;
 				httpWebReq.Method = "POST";
-				httpWebReq.Timeout = -1;
+				httpWebReq.Timeout = Timeout.Infinite;
 
 				string UseProxy, ProxyUID, ProxyPassword, ProxyUrl, ProxyPort, ProxyDomain = "";
 				UseProxy = "";
